@@ -5,7 +5,7 @@ using System.IO;
 using System.Net;
 using System.Web;
 using NORVADEX.Pay.EvroLin.ZXYHPAY.Model;
-using Org.BouncyCastle.Asn1.Gm;
+using Org.BouncyCastle.Asn1.GM;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Generators;
