@@ -149,23 +149,23 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
             sb.Append("{");
 
             // 构建基础字段
-            sb.AppendFormat("\"mchCreateIp\":\"{0}\",", request.MchCreateIp);
+            sb.AppendFormat("\"mchCreateIp\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.MchCreateIp));
             sb.AppendFormat("\"mchId\":\"{0}\",", _merchantNo);
-            sb.AppendFormat("\"authCode\":\"{0}\",", request.AuthCode);
-            sb.AppendFormat("\"outTradeNo\":\"{0}\",", request.OutTradeNo);
+            sb.AppendFormat("\"authCode\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.AuthCode));
+            sb.AppendFormat("\"outTradeNo\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.OutTradeNo));
             sb.AppendFormat("\"totalFee\":\"{0}\",", request.TotalFee);
-            sb.AppendFormat("\"body\":\"{0}\",", request.Body);
+            sb.AppendFormat("\"body\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.Body));
 
             // 可选字段
             if (!string.IsNullOrEmpty(request.DeviceInfo))
             {
-                sb.AppendFormat("\"deviceInfo\":\"{0}\",", request.DeviceInfo);
+                sb.AppendFormat("\"deviceInfo\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.DeviceInfo));
             }
 
             // 构建terminalInfo JSON
             string terminalInfoJson = string.Format(
-                "{{\\\"terminal_type\\\":\\\"11\\\",\\\"location\\\":\\\"{0}\\\",\\\"serial_num\\\":\\\"234567891122445588663344\\\",\\\"terminal_id\\\":\\\""+request.terminal_id+"\\\",\\\"app_version\\\":\\\"1.000000\\\"}}",
-                request.DeviceLocation ?? "+30.123456/+104.124567"
+                "{{\\\"terminal_type\\\":\\\"11\\\",\\\"location\\\":\\\"{0}\\\",\\\"serial_num\\\":\\\"234567891122445588663344\\\",\\\"terminal_id\\\":\\\""+HttpUtility.JavaScriptStringEncode(HttpUtility.JavaScriptStringEncode(request.terminal_id))+"\\\",\\\"app_version\\\":\\\"1.000000\\\"}}",
+                HttpUtility.JavaScriptStringEncode(HttpUtility.JavaScriptStringEncode(request.DeviceLocation ?? "+30.123456/+104.124567"))
             );
 
             sb.AppendFormat("\"terminalInfo\":\"{0}\"", terminalInfoJson);
@@ -182,12 +182,12 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
 
             if (!string.IsNullOrEmpty(request.OutTradeNo))
             {
-                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", request.OutTradeNo);
+                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.OutTradeNo));
             }
 
             if (!string.IsNullOrEmpty(request.TransactionId))
             {
-                sb.AppendFormat(",\"transactionId\":\"{0}\"", request.TransactionId);
+                sb.AppendFormat(",\"transactionId\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.TransactionId));
             }
 
             sb.Append("}");
@@ -199,19 +199,19 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
             var sb = new StringBuilder();
             sb.Append("{");
             sb.AppendFormat("\"mchId\":\"{0}\",", _merchantNo);
-            sb.AppendFormat("\"outRefundNo\":\"{0}\",", request.OutRefundNo);
+            sb.AppendFormat("\"outRefundNo\":\"{0}\",", HttpUtility.JavaScriptStringEncode(request.OutRefundNo));
             sb.AppendFormat("\"totalFee\":{0},", request.TotalFee);
             sb.AppendFormat("\"refundFee\":{0},", request.RefundFee);
-            sb.AppendFormat("\"opUserId\":\"{0}\"", request.OpUserId ?? _merchantNo);
+            sb.AppendFormat("\"opUserId\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.OpUserId ?? _merchantNo));
 
             if (!string.IsNullOrEmpty(request.OutTradeNo))
             {
-                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", request.OutTradeNo);
+                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.OutTradeNo));
             }
 
             if (!string.IsNullOrEmpty(request.TransactionId))
             {
-                sb.AppendFormat(",\"transactionId\":\"{0}\"", request.TransactionId);
+                sb.AppendFormat(",\"transactionId\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.TransactionId));
             }
 
             sb.Append("}");
@@ -226,22 +226,22 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
 
             if (!string.IsNullOrEmpty(request.OutTradeNo))
             {
-                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", request.OutTradeNo);
+                sb.AppendFormat(",\"outTradeNo\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.OutTradeNo));
             }
 
             if (!string.IsNullOrEmpty(request.TransactionId))
             {
-                sb.AppendFormat(",\"transactionId\":\"{0}\"", request.TransactionId);
+                sb.AppendFormat(",\"transactionId\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.TransactionId));
             }
 
             if (!string.IsNullOrEmpty(request.OutRefundNo))
             {
-                sb.AppendFormat(",\"outRefundNo\":\"{0}\"", request.OutRefundNo);
+                sb.AppendFormat(",\"outRefundNo\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.OutRefundNo));
             }
 
             if (!string.IsNullOrEmpty(request.RefundId))
             {
-                sb.AppendFormat(",\"refundId\":\"{0}\"", request.RefundId);
+                sb.AppendFormat(",\"refundId\":\"{0}\"", HttpUtility.JavaScriptStringEncode(request.RefundId));
             }
 
             sb.Append("}");

@@ -54,7 +54,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY.Tests
             return _api.TradeMicro(new PaymentRequest
             {
                 MchCreateIp = "127.0.0.1", AuthCode = "134567890123456789", OutTradeNo = "O" + Guid.NewGuid().ToString("N"),
-                TotalFee = totalFee, Body = "test", terminal_id = "T001"
+                TotalFee = totalFee, Body = "mug 12\" \\ blue", terminal_id = "T001"
             });
         }
 
