@@ -393,12 +393,16 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 string sXH = cpk.Substring(0, 64);
                 string sYH = cpk.Substring(64);
 
-                GmUtil.GetPublickeyFromXY(new BigInteger(sXH, 16), new BigInteger(sYH, 16));
+                AsymmetricKeyParameter citicKey = GmUtil.GetPublickeyFromXY(new BigInteger(sXH, 16), new BigInteger(sYH, 16));
 
                 byte[] sm4Session = GmUtil.Sm2Decrypt(GmUtil.RsAsn1ToPlainByteArray2(Base64.Decode(responseEncryptSessionKey)), (ECPrivateKeyParameters)_keyPair.Private);
                 string plaindata = Encoding.UTF8.GetString(GmUtil.Sm4DecryptCBC(sm4Session, Base64.Decode(Encoding.UTF8.GetBytes(responseBody)), iv1, "SM4/CBC/PKCS7Padding"));
 
                 Common.LoggerHelper.LogDebug("ZXYHPAY", "原始报文报文： Data=" + plaindata);
+                if (!GmUtil.VerifySm3WithSm2(Encoding.UTF8.GetBytes(plaindata), Encoding.UTF8.GetBytes("1234567812345678"), Base64.Decode(responseSignature), citicKey))
+                {
+                    throw new Exception("响应验签失败");
+                }
 
                 // 解析响应数据
                 if (ExtractJsonValue(plaindata, "code") != "AAAAAAA")

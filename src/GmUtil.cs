@@ -96,6 +96,14 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
             return signer.GenerateSignature();
         }
 
+        public static bool VerifySm3WithSm2(byte[] data, byte[] userId, byte[] signature, AsymmetricKeyParameter publicKey)
+        {
+            var signer = new SM2Signer();
+            signer.Init(false, new ParametersWithID(publicKey, userId));
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.VerifySignature(signature);
+        }
+
         /// <summary>
         /// 证书为 DER 的 Base64 字符串
         /// </summary>
