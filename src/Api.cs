@@ -445,6 +445,21 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                     paymentResponse.Status = "1";
                     paymentResponse.Message = "响应解密失败: " + ex.Message;
                 }
+                else if (response is QueryResponse queryResponse)
+                {
+                    queryResponse.Status = "1";
+                    queryResponse.Message = "响应解密失败: " + ex.Message;
+                }
+                else if (response is RefundResponse refundResponse)
+                {
+                    refundResponse.Status = "1";
+                    refundResponse.Message = "响应解密失败: " + ex.Message;
+                }
+                else if (response is RefundQueryResponse refundQueryResponse)
+                {
+                    refundQueryResponse.Status = "1";
+                    refundQueryResponse.Message = "响应解密失败: " + ex.Message;
+                }
                 return response;
             }
         }
