@@ -550,7 +550,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 refundQueryResponse.ErrMsg = ExtractJsonValue(dataJson, "errMsg");
                 if (!string.IsNullOrEmpty(refundReponse.Refunds))
                 {
-                    string refundArray = refundReponse.Refunds.Replace("\\", ""); // 先移除反斜杠
+                    string refundArray = System.Text.RegularExpressions.Regex.Unescape(refundReponse.Refunds); // 先去除一层转义
                     refundQueryResponse.Refund = JsonConvert.DeserializeObject<List<Refunds>>(refundArray);
                 }
                 if (!string.IsNullOrEmpty(refundQueryResponse.ErrCode) && refundQueryResponse.ErrCode != "SUCCESS")

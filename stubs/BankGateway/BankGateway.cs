@@ -9,6 +9,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1;
@@ -218,7 +219,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY.Stubs
             return Success(found[0].Order, new JObject
             {
                 ["refundCount"] = found.Count,
-                ["refunds"] = new JArray(found.Select(r => r.Refund)).ToString(Formatting.None)
+                ["refunds"] = HttpUtility.JavaScriptStringEncode(new JArray(found.Select(r => r.Refund)).ToString(Formatting.None))
             });
         }
 
