@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.X509;
 
@@ -91,10 +90,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY.Stubs
                     (ECPrivateKeyParameters)_bankKeyPair.Private);
                 string body = new StreamReader(request.InputStream).ReadToEnd();
                 byte[] plain = GmUtil.Sm4DecryptCBC(sessionKey, Convert.FromBase64String(body), Iv, Algorithm);
-                var verifier = new SM2Signer();
-                verifier.Init(false, new ParametersWithID(_merchantPublicKey, UserId));
-                verifier.BlockUpdate(plain, 0, plain.Length);
-                if (!verifier.VerifySignature(Convert.FromBase64String(request.Headers["signature"])))
+                if (!GmUtil.VerifySm3WithSm2(plain, UserId, Convert.FromBase64String(request.Headers["signature"]), _merchantPublicKey))
                 {
                     return Refuse("SIGNATURE", "signature does not verify");
                 }
