@@ -395,7 +395,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
 
                 AsymmetricKeyParameter citicKey = GmUtil.GetPublickeyFromXY(new BigInteger(sXH, 16), new BigInteger(sYH, 16));
 
-                byte[] sm4Session = GmUtil.Sm2Decrypt(GmUtil.RsAsn1ToPlainByteArray2(Base64.Decode(responseEncryptSessionKey)), (ECPrivateKeyParameters)_keyPair.Private);
+                byte[] sm4Session = GmUtil.Sm2Decrypt(GmUtil.Sm2CipherAsn1ToPlainByteArray(Base64.Decode(responseEncryptSessionKey)), (ECPrivateKeyParameters)_keyPair.Private);
                 string plaindata = Encoding.UTF8.GetString(GmUtil.Sm4DecryptCBC(sm4Session, Base64.Decode(Encoding.UTF8.GetBytes(responseBody)), iv1, "SM4/CBC/PKCS7Padding"));
 
                 Common.LoggerHelper.LogDebug("ZXYHPAY", "原始报文报文： Data=" + plaindata);

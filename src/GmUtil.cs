@@ -78,7 +78,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
         /// <summary>
         /// DER 格式 SEQUENCE { x, y, C3, C2 } 转为 04 || x || y || C3 || C2
         /// </summary>
-        public static byte[] RsAsn1ToPlainByteArray2(byte[] asn1)
+        public static byte[] Sm2CipherAsn1ToPlainByteArray(byte[] asn1)
         {
             Asn1Sequence seq = Asn1Sequence.GetInstance(asn1);
             return Arrays.ConcatenateAll(new byte[] { 0x04 },

@@ -174,7 +174,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY.Tests
                 }
                 padded |= hasPadding;
                 shortened |= isShort;
-                byte[] plain = GmUtil.RsAsn1ToPlainByteArray2(BankGateway.ToDer(cipher));
+                byte[] plain = GmUtil.Sm2CipherAsn1ToPlainByteArray(BankGateway.ToDer(cipher));
                 Assert.Equal(cipher, plain);
                 Assert.Equal(key, GmUtil.Sm2Decrypt(plain, (ECPrivateKeyParameters)merchant.Private));
             }
