@@ -295,7 +295,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 }
 
                 // 7. 获取响应
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     string responseEncryptSessionKey = response.Headers["encryptSessionKey"];
                     string responseSignature = response.Headers["signature"];
