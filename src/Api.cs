@@ -534,7 +534,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
             }
             else if(response is RefundQueryResponse refundQueryResponse)
             {
-                var refundReponse = JsonConvert.DeserializeObject<RefundQueryResponse>(dataJson);
+                var parsedData = JsonConvert.DeserializeObject<RefundQueryResponse>(dataJson);
                 refundQueryResponse.Status = ExtractJsonValue(dataJson, "status") ?? "0";
                 refundQueryResponse.Message = ExtractJsonValue(dataJson, "message");
                 refundQueryResponse.ResultCode = ExtractJsonValue(dataJson, "resultCode");
@@ -544,12 +544,12 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 refundQueryResponse.OutTransactionId = ExtractJsonValue(dataJson, "outTransactionId");
                 refundQueryResponse.RefundCount = ParseInt(ExtractJsonValue(dataJson, "refundCount"));
                 refundQueryResponse.TradeType = ExtractJsonValue(dataJson, "tradeType");
-                refundQueryResponse.Refunds = refundReponse.Refunds;
+                refundQueryResponse.Refunds = parsedData.Refunds;
                 refundQueryResponse.ErrCode = ExtractJsonValue(dataJson, "errCode");
                 refundQueryResponse.ErrMsg = ExtractJsonValue(dataJson, "errMsg");
-                if (!string.IsNullOrEmpty(refundReponse.Refunds))
+                if (!string.IsNullOrEmpty(parsedData.Refunds))
                 {
-                    string refundArray = System.Text.RegularExpressions.Regex.Unescape(refundReponse.Refunds); // 先去除一层转义
+                    string refundArray = System.Text.RegularExpressions.Regex.Unescape(parsedData.Refunds); // 先去除一层转义
                     refundQueryResponse.Refund = JsonConvert.DeserializeObject<List<Refunds>>(refundArray);
                 }
                 if (!string.IsNullOrEmpty(refundQueryResponse.ErrCode) && refundQueryResponse.ErrCode != "SUCCESS")
