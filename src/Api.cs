@@ -343,12 +343,12 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
 
         private string EncryptSessionKey(byte[] sm4Key)
         {
-            string h = Hex.ToHexString(GmUtil.Sm2Encrypt(sm4Key, _citicPublicKey));
-            if (h.StartsWith("04"))
+            string cipherHex = Hex.ToHexString(GmUtil.Sm2Encrypt(sm4Key, _citicPublicKey));
+            if (cipherHex.StartsWith("04"))
             {
-                h = h.Substring(2);
+                cipherHex = cipherHex.Substring(2);
             }
-            return Convert.ToBase64String(Hex.Decode(h));//加密sm4Key并转16进制字符串后再进行Base64编码
+            return Convert.ToBase64String(Hex.Decode(cipherHex));//加密sm4Key并转16进制字符串后再进行Base64编码
         }
 
         private string GenerateSignature(byte[] data)
