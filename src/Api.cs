@@ -383,23 +383,11 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
             {
                 byte[] iv = Encoding.UTF8.GetBytes("0000000000000000");
 
-                ECPublicKeyParameters publicKeyParameters = (ECPublicKeyParameters)GmUtil.GetPublickeyFromX509String(_citicPublicCert);
-                string cpk = Hex.ToHexString(publicKeyParameters.Q.GetEncoded());
-                if (cpk.Length == 130)
-                {
-                    cpk = cpk.Substring(2, 128);
-                }
-
-                string sXH = cpk.Substring(0, 64);
-                string sYH = cpk.Substring(64);
-
-                AsymmetricKeyParameter citicKey = GmUtil.GetPublickeyFromXY(new BigInteger(sXH, 16), new BigInteger(sYH, 16));
-
                 byte[] sm4Session = GmUtil.Sm2Decrypt(GmUtil.Sm2CipherAsn1ToPlainByteArray(Base64.Decode(responseEncryptSessionKey)), (ECPrivateKeyParameters)_keyPair.Private);
                 string plaindata = Encoding.UTF8.GetString(GmUtil.Sm4DecryptCBC(sm4Session, Base64.Decode(Encoding.UTF8.GetBytes(responseBody)), iv, "SM4/CBC/PKCS7Padding"));
 
                 Common.LoggerHelper.LogDebug("ZXYHPAY", "原始报文报文： Data=" + plaindata);
-                if (!GmUtil.VerifySm3WithSm2(Encoding.UTF8.GetBytes(plaindata), Encoding.UTF8.GetBytes("1234567812345678"), Base64.Decode(responseSignature), citicKey))
+                if (!GmUtil.VerifySm3WithSm2(Encoding.UTF8.GetBytes(plaindata), Encoding.UTF8.GetBytes("1234567812345678"), Base64.Decode(responseSignature), _citicPublicKey))
                 {
                     throw new Exception("响应验签失败");
                 }
